@@ -213,7 +213,7 @@ namespace CrawlerLib.Engine
 				foreach (AccessPathAddressBase address in addressBlock.Addresses)
 				{
 					AccessPathBase accessPath = address.CreateAccessPath();
-					accessPathManager.EnqueueAccessPath(accessPath, dequeued: false);
+					accessPathManager.EnqueueAccessPath(accessPath, success: false);
 				}
 			}
 		}

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using CrawlerLib.Engine.Extensions;
 using CrawlerLib.Engine.OperationProcessor;
 using CrawlerLib.Engine.OperationProcessor.Async;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CrawlerLib.Engine.Extensions;
 using System.Runtime;
 using System.Runtime.Serialization;
 

@@ -1,4 +1,3 @@
-using CrawlerLib.Engine.Properties;
 using System.Runtime.Serialization;
 using System.Reflection;
 using CrawlerLib.Engine.Limiter;

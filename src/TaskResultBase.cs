@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using CrawlerLib.Engine.Extensions;
 using CrawlerLib.Engine.Workflow;
 using CrawlerLib.Engine.Workflow.Http;
 using HtmlAgilityPack;

@@ -59,7 +59,7 @@ namespace CrawlerLib.Engine.Workflow
             this.EndReference();
         }
 
-        protected virtual void BeginReference()
+        protected internal virtual void BeginReference()
         {
             lock (this.referenceCountLock)
             {
@@ -67,7 +67,7 @@ namespace CrawlerLib.Engine.Workflow
             }
         }
 
-        protected virtual void EndReference()
+        protected internal virtual void EndReference()
         {
             bool referenceCountZero = false;
             lock (this.referenceCountLock)

@@ -1,8 +1,6 @@
 using CrawlerLib.Engine.Limiter;
 using CrawlerLib.Engine.OperationCost;
 using CrawlerLib.Engine.OperationProcessor;
-using CrawlerLib.Engine.Properties;
-using CrawlerLib.Engine.Util;
 using CrawlerLib.Engine.Workflow;
 using System;
 using System.Collections.Concurrent;

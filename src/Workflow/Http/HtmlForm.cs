@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Web;
-using CrawlerLib.Engine.Extensions;
 using CrawlerLib.Engine.Workflow.Http;
 using HtmlAgilityPack;
 

@@ -430,7 +430,7 @@ namespace CrawlerLib.Engine.Workflow.Http
                 }
             }
 
-            if (Task.TaskRequest.ProcessingInfoVerbosity != ProcessingInfoBase.VerbosityEnum.Off)
+            if (Task.TaskRequest.ProcessingInfoVerbosity != ProcessingInfoBase.VerbosityEnum.None)
             {
                 ProcessingInfo.RequestUrl = Url.AbsoluteUri;
                 ProcessingInfo.RequestConfigUrl = Config.Url.AbsoluteUri;
