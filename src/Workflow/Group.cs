@@ -119,9 +119,7 @@ namespace CrawlerLib.Engine.Workflow
                     {
                         Config.Finally(this);
                     }
-                    // The failure branch also tests the Success flag, so a failed group resumes
-                    // its awaiter only when Success is in AwaitProcessing.
-                    if (awaiter != null && Config.AwaitProcessing.HasFlag(AwaitProcessingEnum.Success))
+                    if (awaiter != null && Config.AwaitProcessing.HasFlag(AwaitProcessingEnum.Failed))
                     {
                         awaiter.ExecuteContinuation(this);
                     }

@@ -155,12 +155,20 @@ namespace CrawlerLib.Engine.Workflow
                 SetWorkflowParentForNewChildren(parentTemp);
             }
 
-            // Counter and Success are reset outside the try so the restarted work attaches
-            // children to this element again.
+            // The restarted work attaches its children to this element again; the previous
+            // parent for new children is restored afterwards.
             ProcessingInfo.RetryCount++;
             // Each attempt starts as successful; a failing child is expected to clear it.
             Success = true;
-            StartWork();
+            var previousParent = SetWorkflowParentForNewChildren(this);
+            try
+            {
+                StartWork();
+            }
+            finally
+            {
+                SetWorkflowParentForNewChildren(previousParent);
+            }
         }
 
         protected override void OnBeginChildProcessing(IWorkflowChild child, bool success)
