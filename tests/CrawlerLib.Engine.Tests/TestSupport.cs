@@ -1,5 +1,9 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using CrawlerLib.Engine;
 using Xunit;
@@ -103,5 +107,64 @@ namespace CrawlerLib.Engine.Tests
         }
 
         private bool stopped;
+    }
+
+    /// <summary>
+    /// An HTTP server on 127.0.0.1 at a free port; each request is handled on the thread pool.
+    /// </summary>
+    internal sealed class TestServer : IDisposable
+    {
+        private readonly HttpListener listener = new HttpListener();
+
+        public TestServer(Action<HttpListenerContext> handle)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Url = new Uri("http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/");
+            probe.Stop();
+            listener.Prefixes.Add(Url.AbsoluteUri);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    HttpListenerContext context;
+                    try
+                    {
+                        context = listener.GetContext();
+                    }
+                    catch (Exception)
+                    {
+                        return;
+                    }
+                    ThreadPool.QueueUserWorkItem(state =>
+                    {
+                        try
+                        {
+                            handle(context);
+                            context.Response.Close();
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    });
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public Uri Url { get; }
+
+        public static void Reply(HttpListenerContext context, string contentType, string body, int status = 200)
+        {
+            var bytes = Encoding.UTF8.GetBytes(body);
+            context.Response.StatusCode = status;
+            context.Response.ContentType = contentType;
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+        }
+
+        public void Dispose()
+        {
+            listener.Close();
+        }
     }
 }

@@ -367,10 +367,6 @@ namespace CrawlerLib.Engine.Workflow.Http
                 webRequest.Method = "POST";
                 webRequest.ContentType = postRequest.ContentType;
                 webRequest.ContentLength = postRequest.Data.Length;
-
-                System.IO.Stream stream = webRequest.GetRequestStream();
-                stream.Write(postRequest.Data, 0, postRequest.Data.Length);
-                stream.Close();
             }
 
             HttpWebRequest httpRequest = webRequest as HttpWebRequest;
@@ -426,7 +422,7 @@ namespace CrawlerLib.Engine.Workflow.Http
                 }
                 else
                 {
-                    httpRequest.Host = Config.Url.Host;
+                    httpRequest.Host = Config.Url.Authority;
                 }
             }
 
@@ -447,7 +443,18 @@ namespace CrawlerLib.Engine.Workflow.Http
             }
 
             AsyncOperationProcessor processor = (AsyncOperationProcessor)Task.Engine.GetOperationProcessor(workflowProcessorIndex);
-            processor.AddOperation(new AsyncWebRequest(webRequest, config, this));
+            var asyncWebRequest = new AsyncWebRequest(webRequest, config, this);
+
+            // The body is written last: once the request stream is taken, no property may change.
+            if (postRequest != null)
+            {
+                System.IO.Stream stream = webRequest.GetRequestStream();
+                stream.Write(postRequest.Data, 0, postRequest.Data.Length);
+                stream.Close();
+            }
+
+            Response.StoreRequestStateStart(webRequest);
+            processor.AddOperation(asyncWebRequest);
         }
 
         private void FinalizeProcessedRequest()

@@ -452,6 +452,7 @@ namespace CrawlerLib.Engine.Workflow.Http
 
         public void StoreRequestStateFinish()
         {
+            RequestEnd = DateTime.UtcNow;
         }
 
         public void StoreRequestStateGetResponse(WebResponse response)
@@ -472,6 +473,7 @@ namespace CrawlerLib.Engine.Workflow.Http
 
         public void StoreRequestStateStart(WebRequest request)
         {
+            RequestStart = DateTime.UtcNow;
         }
         
         protected virtual void Dispose(bool callFromDispose)

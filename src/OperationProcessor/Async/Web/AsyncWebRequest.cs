@@ -38,6 +38,17 @@ namespace CrawlerLib.Engine.OperationProcessor.Async.Web
         {
             this.webRequest = request;
             this.Config = config;
+
+            // ReadWriteTimeout and Timeout both use OperationTimeout, so the synchronous timeouts
+            // of the framework act only as a backstop to the checks in OnProcess. They are set
+            // here, before a request body can be written.
+            var httpWebRequest = request as HttpWebRequest;
+            if (httpWebRequest != null)
+            {
+                httpWebRequest.ReadWriteTimeout = config.OperationTimeout;
+            }
+
+            request.Timeout = config.OperationTimeout;
         }
 
         public AsyncWebRequestConfig Config
@@ -216,6 +227,7 @@ namespace CrawlerLib.Engine.OperationProcessor.Async.Web
                     if (bytesRead == 0)
                     {
                         this.state = StateEnum.Finish;
+                        this.DownloadTime = DateTime.UtcNow - this.requestStart;
                     }
                     else
                     {
@@ -268,16 +280,6 @@ namespace CrawlerLib.Engine.OperationProcessor.Async.Web
                 case StateEnum.Start:
                     this.requestStart = DateTime.UtcNow;
                     this.state = StateEnum.GetResponse;
-                    var httpWebRequest = this.webRequest as HttpWebRequest;
-                    if (httpWebRequest != null)
-                    {
-                        // ReadWriteTimeout and Timeout both use OperationTimeout, so the
-                        // synchronous timeouts of the framework act only as a backstop to the
-                        // checks in OnProcess.
-                        httpWebRequest.ReadWriteTimeout = this.Config.OperationTimeout;
-                    }
-
-                    this.webRequest.Timeout = this.Config.OperationTimeout;
                     return this.webRequest.BeginGetResponse(asyncCallback, asyncState);
                 case StateEnum.ReadBytes:
                     return this.responseStream.BeginRead(
