@@ -140,10 +140,11 @@ namespace CrawlerLib.Engine.Limiter
 
                     this.maxClusters = Math.Max(this.clusters.Count, this.maxClusters);
                 }
-            }
 
-            // can wait inside the cluster!
-            cluster.Enter(limit, reserveCosts);
+                // Entered under the lock, so the periodic check cannot remove the still-empty
+                // cluster before the item is in it.
+                cluster.Enter(limit, reserveCosts);
+            }
         }
 
         /// <summary>

@@ -113,7 +113,10 @@ namespace CrawlerLib.Engine.Limiter
 
             if (this.Config.LimitedThroughput > 0)
             {
-                var throughputCount = this.limitedThroughputTimeSlicer.NextSlices(this.Config.LimitedThroughputInterval, elapsedTime);
+                // An interval of 0 resets the throughput at every check: one slice per call.
+                var throughputCount = this.Config.LimitedThroughputInterval.Ticks == 0
+                    ? 1
+                    : this.limitedThroughputTimeSlicer.NextSlices(this.Config.LimitedThroughputInterval, elapsedTime);
 
                 // Example: a LimitedThroughput of 5 with 3 whole intervals passed adds 15 credits
                 // before the cap.
@@ -142,11 +145,11 @@ namespace CrawlerLib.Engine.Limiter
                 {
                     // Min only lowers entries that already exist in the budget; cost types the
                     // budget lacks are not added.
-                    this.operationCostThroghputAvail.Min(this.Config.OperationCostThroughputIdleMax);
+                    this.operationCostThroghputAvail.Min(this.Config.OperationCostThroughputIdleMax.Clone());
                 }
                 else
                 {
-                    this.operationCostThroghputAvail.Min(this.Config.OperationCostThroughputWorkingMax);
+                    this.operationCostThroghputAvail.Min(this.Config.OperationCostThroughputWorkingMax.Clone());
                 }
             }
         }

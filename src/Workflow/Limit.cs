@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace CrawlerLib.Engine.Workflow
 {
@@ -301,13 +302,15 @@ namespace CrawlerLib.Engine.Workflow
                     );
                 }
             }
+            // Set before Enter, because Enter may hand this Limit to a worker at once.
+            this.mustAbortLimiter = true;
             try
             {
                 this.limiter.Enter(this, this.Config.MaximumOperationCosts);
-                this.mustAbortLimiter = true;
             }
             catch(Exception)
             {
+                this.mustAbortLimiter = false;
                 throw;
             }
         }
@@ -365,12 +368,16 @@ namespace CrawlerLib.Engine.Workflow
                     return true;
                 }
                 // The local budget is charged first; only if it fits is the reservation passed up
-                // to the enclosing aggregator, whose result is ignored.
+                // to the enclosing aggregator. If that refuses, the local charge is given back.
                 if(!this.availableCosts.TryCharge(costs, true))
                 {
                     return false;
                 }
-                this.costAggregator.ReserveCosts(costs);
+                if(!this.costAggregator.ReserveCosts(costs))
+                {
+                    this.availableCosts.Add(costs.Where(cost => this.availableCosts.ContainsKey(cost.Key)));
+                    return false;
+                }
                 return true;
             }
 
