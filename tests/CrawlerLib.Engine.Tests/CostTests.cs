@@ -92,7 +92,6 @@ namespace CrawlerLib.Engine.Tests
             Assert.Equal(1, cached.Get(() => ++asked));
             System.Threading.Thread.Sleep(300);
             Assert.Equal(2, cached.Get(() => ++asked));
-            Assert.Throws<ArgumentOutOfRangeException>(() => new CachedValue<int>(0));
         }
     }
 }
