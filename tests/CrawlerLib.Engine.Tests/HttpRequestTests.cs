@@ -160,13 +160,13 @@ namespace CrawlerLib.Engine.Tests
         public void TimesAreSetAndTheHostHeaderKeepsThePort()
         {
             string echo = null;
-            TimeSpan downloadTime = TimeSpan.Zero, infoDownloadTime = TimeSpan.Zero;
+            TimeSpan downloadTime = TimeSpan.Zero;
             DateTime start = DateTime.MinValue, end = DateTime.MinValue;
             var userAgent = RandomUserAgentGenerator.Generate();
             using (var server = new TestServer(Serve))
             using (var test = new TestEngine())
             {
-                test.Run(task => new HttpRequest(new HttpRequestConfig
+                var results = test.Run(task => new HttpRequest(new HttpRequestConfig
                 {
                     Url = new Uri(server.Url, "echo"),
                     Headers = new[] { new System.Collections.Generic.KeyValuePair<string, string>("User-Agent", userAgent) }.ToList(),
@@ -182,6 +182,7 @@ namespace CrawlerLib.Engine.Tests
                 Assert.Matches(@"^Mozilla/\d\.0 \(compatible; .+\)$", userAgent);
                 Assert.Equal("GET " + server.Url.Authority + " " + userAgent + " ", echo);
                 Assert.True(downloadTime > TimeSpan.Zero);
+                Assert.Equal(downloadTime, ((HttpRequestProcessingInfo)results.Single().ProcessingInfos.Single()).DownloadTime);
                 Assert.True(start > DateTime.MinValue && end >= start, start + " " + end);
             }
         }
