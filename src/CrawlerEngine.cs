@@ -1284,8 +1284,8 @@ namespace CrawlerLib.Engine
 					DateTime taskStart = DateTime.UtcNow;
 					try
 					{
-						taskToStart.Init();
 						SetCurrentThreadStaticFields(taskToStart);
+						taskToStart.Init();
 						workflowChildrenToStart = new List<IWorkflowChild>();
 
 						// The task holds a reference on itself while StartWork runs, so children

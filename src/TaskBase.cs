@@ -53,7 +53,7 @@ namespace CrawlerLib.Engine
         /// and the other thread from subsequently accessing it (which would crash)
         /// (In fact the race condition can occur)
         /// </summary>
-        private object completedAndDisposedLock;
+        private object completedAndDisposedLock = new object();
 
         /// <summary>
         /// If set to true, force stop of the task,
@@ -362,8 +362,8 @@ namespace CrawlerLib.Engine
         /// <param name="fatalException">Fatal exception.</param>
         public void ForceTermination(Exception fatalException)
         {
-            // Unlocked early exit: only the first call records its exception; later calls leave
-            // the first fatal exception in place.
+            // Only the first call records its exception; later calls leave the first fatal
+            // exception in place. The flag is read again under the lock for concurrent calls.
             if (forceTermination)
             {
                 return;
@@ -373,6 +373,10 @@ namespace CrawlerLib.Engine
             try
             {
                 Monitor.Enter(@lock = workflowSequenceLock, ref doLock);
+                if (forceTermination)
+                {
+                    return;
+                }
                 forceTermination = true;
                 if (TaskResult != null)
                 {
@@ -471,8 +475,7 @@ namespace CrawlerLib.Engine
             object @lock = null;
             try
             {
-                // completedAndDisposedLock is created in Init; if Init was not called the lock
-                // object is null and Monitor.Enter throws.
+                // Dispose takes the same lock, so it cannot clear TaskResult while this runs.
                 Monitor.Enter(@lock = completedAndDisposedLock, ref doLock);
                 // Finishing a disposed task is a no-op, because Dispose has cleared TaskResult and
                 // the sequence.
@@ -640,19 +643,22 @@ namespace CrawlerLib.Engine
         protected virtual void Dispose(bool callFromDispose)
         {
             // Repeated Dispose calls do nothing after the first.
-            if (!IsDisposed)
+            lock (completedAndDisposedLock)
             {
-                IsDisposed = true;
-                Engine = null;
-                // workflowSequence is set to null, so any later AddNewWorkflowChildToStart on a
-                // disposed task throws NullReferenceException.
-                workflowSequence.Clear();
-                workflowSequence = null;
-                TaskRequest = null;
-                TaskResult = null;
-                if (callFromDispose)
+                if (!IsDisposed)
                 {
-                    GC.SuppressFinalize(this);
+                    IsDisposed = true;
+                    Engine = null;
+                    // workflowSequence is set to null, so any later AddNewWorkflowChildToStart on a
+                    // disposed task throws NullReferenceException.
+                    workflowSequence.Clear();
+                    workflowSequence = null;
+                    TaskRequest = null;
+                    TaskResult = null;
+                    if (callFromDispose)
+                    {
+                        GC.SuppressFinalize(this);
+                    }
                 }
             }
         }
