@@ -96,10 +96,10 @@ namespace CrawlerLib.Engine.Limiter
                 {
                     // check if new workflows can be started
                     cluster.Value.CheckAndStartItems(utcNow);
-                    // The time is read again after each cluster, so a slow cluster does not shift
-                    // the check time recorded for the next one.
-                    utcNow = DateTime.UtcNow;
+                    // The time the check used is recorded; it is read again for the next cluster,
+                    // so a slow cluster does not hold the next one at an old time.
                     cluster.Value.LastCheckTimestamp = utcNow;
+                    utcNow = DateTime.UtcNow;
 
                     if (cluster.Value.CanBeRemoved)
                     {

@@ -138,6 +138,7 @@ namespace CrawlerLib.Engine.Limiter
         /// </summary>
         public virtual void Enter(Limit limit, OperationCostCollection reserveCosts)
         {
+            bool startNow = false;
             lock (blockedLimitsLock)
             {
                 if (this.blockedLimitsQueue.Count == 0
@@ -145,8 +146,8 @@ namespace CrawlerLib.Engine.Limiter
                 {
                     this.CalculationsOnStartItem(DateTime.UtcNow, reserveCosts);
 
-                    // Unlike Abort and Exit, this registration happens inside the lock.
-                    this.Limiter.Engine.RegisterWorkflowChildForProcessing(limit);
+                    // As in Abort and Exit, the registration happens after the lock is released.
+                    startNow = true;
                 }
                 else
                 {
@@ -156,6 +157,11 @@ namespace CrawlerLib.Engine.Limiter
 
                     this.blockedLimitsQueue.Enqueue(new BlockedLimit(limit, reserveCosts));
                 }
+            }
+
+            if (startNow)
+            {
+                this.Limiter.Engine.RegisterWorkflowChildForProcessing(limit);
             }
         }
 
