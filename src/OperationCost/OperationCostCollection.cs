@@ -318,11 +318,13 @@ namespace CrawlerLib.Engine.OperationCost
         {
             if (this.IsReadOnly) { throw new InvalidOperationException("Collection is read only"); }
 
-            // Enumeration walks a snapshot, but each entry is the live object, so dividing changes
-            // the stored values without the lock held.
-            foreach (var cost in this)
+            // Each entry is the live object, so it is changed with the lock held.
+            lock (this.operationCostsLock)
             {
-                cost.Divide(factor);
+                foreach (var cost in this)
+                {
+                    cost.Divide(factor);
+                }
             }
         }
 
@@ -484,9 +486,12 @@ namespace CrawlerLib.Engine.OperationCost
         {
             if (this.IsReadOnly) { throw new InvalidOperationException("Collection is read only"); }
 
-            foreach (var cost in this)
+            lock (this.operationCostsLock)
             {
-                cost.Multiply(factor);
+                foreach (var cost in this)
+                {
+                    cost.Multiply(factor);
+                }
             }
         }
 
@@ -646,11 +651,12 @@ namespace CrawlerLib.Engine.OperationCost
         #region Private-Methods
 
         /// <summary>
-        /// Callers must hold operationCostsLock. Only the first cost with a matching key is
-        /// compared against its entry, so duplicate keys in the input are not added together.
+        /// Callers must hold operationCostsLock. Costs with the same key in the input are added
+        /// together before they are compared against their entry.
         /// </summary>
         private bool CheckIsChargeableWithInternal(IEnumerable<IOperationCost> costs, bool checkOnlyAvailable)
         {
+            costs = new OperationCostCollection(costs);
             foreach (var costsToCheck in costs)
             {
                 IOperationCost availableCosts;

@@ -35,7 +35,7 @@ namespace CrawlerLib.Engine.OperationCost {
 		}
 
 		public override Object Clone() {
-			return new OperationCostUnits(this.Name, this.Units);
+			return new OperationCostUnits(this.Name) { units = this.units };
 		}
 
 		/// <summary>

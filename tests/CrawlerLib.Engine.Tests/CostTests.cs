@@ -48,6 +48,7 @@ namespace CrawlerLib.Engine.Tests
             Assert.Equal("a12,b4", Show(left * 2));
             Assert.Equal("a3,b1", Show(left / 2));
             Assert.Equal("a6,b2", Show(left));
+            Assert.Equal("a-8,b0", Show((Costs(2, 2) - left) * 2));
 
             var bounded = Costs(6);
             bounded.Min(Costs(3, 1));
