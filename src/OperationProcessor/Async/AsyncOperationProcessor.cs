@@ -287,13 +287,11 @@ namespace CrawlerLib.Engine.OperationProcessor.Async {
 				System.Diagnostics.Debug.Assert(operation.asyncOperationInProgress);
 
 				removed = operation.worker.asyncOperations.Remove(operation);
-				operation.worker.TimeSliceDecrementCount(operation);
-
-				// Decrements even when nothing was removed, so asyncOperationsCount and the set
-				// can differ.
-				Interlocked.Decrement(ref operation.worker.asyncOperationsCount);
 
 				if (removed) {
+					operation.worker.TimeSliceDecrementCount(operation);
+					Interlocked.Decrement(ref operation.worker.asyncOperationsCount);
+
 					operation.asyncOperationInProgress = false;
 					operation.asyncOperationEndTick = DateTime.UtcNow;
 					operation.worker.waitingOperations.Add(operation);
@@ -316,10 +314,10 @@ namespace CrawlerLib.Engine.OperationProcessor.Async {
 				System.Diagnostics.Debug.Assert(operation.asyncOperationInProgress);
 
 				removed = operation.worker.asyncOperations.Remove(operation);
-				Interlocked.Decrement(ref operation.worker.asyncOperationsCount);
-				operation.worker.TimeSliceDecrementCount(operation);
 
 				if (removed) {
+					Interlocked.Decrement(ref operation.worker.asyncOperationsCount);
+					operation.worker.TimeSliceDecrementCount(operation);
 					operation.asyncOperationInProgress = false;
 				}
 			}
