@@ -25,10 +25,10 @@ namespace CrawlerLib.Engine.Workflow {
 		/// The finalizer of the <see cref="AccessPathBase"/> class
 		/// </summary>
 		~AccessPathBase() {
-			// This throws from the finalizer when a managed path is collected without first being
-			// returned to its manager.
+			// A managed path collected without first being returned to its manager is given back
+			// as failed; an exception here would end the process.
 			if (HasManager && !IsInManager)
-				throw new InvalidOperationException("UnreliableAccessPath with managers must be in manager when destroyed");
+				manager.EnqueueAccessPath(this, false);
 		}
 
 		/// <summary>

@@ -109,8 +109,8 @@ namespace CrawlerLib.Engine.Workflow
         private void Dispose(bool callFromDispose)
         {
             // Disposing while the property is still referenced throws. The finalizer goes through
-            // this path too.
-            if (this.referenceCount > 0)
+            // this path too, but never throws, as that would end the process.
+            if (callFromDispose && this.referenceCount > 0)
             {
                 throw new InvalidOperationException("Dispose called where reference count is: " + this.referenceCount);
             }
