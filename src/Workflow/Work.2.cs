@@ -30,9 +30,7 @@ namespace CrawlerLib.Engine.Workflow {
 		/// <param name="function">The work to execute</param>
 		/// <param name="awaitProcessing">Defines how the return statement is resolved</param>
 		public Work(Func<TResult> function, AwaitProcessingEnum awaitProcessing = AwaitProcessingEnum.Success) : base(new WorkConfig<TResult> {AwaitProcessing = awaitProcessing}) {
-			// This overload omits the element's CancellationToken, so Abort has no effect on the
-			// task.
-			base.SetTPLTask(new Task<TResult>(function: function));
+			base.SetTPLTask(new Task<TResult>(function: function, cancellationToken: CancellationToken));
 		}
 
 		/// <summary>

@@ -29,9 +29,7 @@ namespace CrawlerLib.Engine.Workflow {
 		/// <param name="action">The work to execute</param>
 		/// <param name="awaitProcessing">Defines how the return statement is resolved</param>
 		public Work(System.Action action, AwaitProcessingEnum awaitProcessing = AwaitProcessingEnum.Success) : base(new WorkConfig {AwaitProcessing = awaitProcessing}) {
-			// This overload creates the task without the element's CancellationToken, so Abort
-			// cannot prevent it from starting.
-			base.SetTPLTask(new Task(action: action));
+			base.SetTPLTask(new Task(action: action, cancellationToken: CancellationToken));
 		}
 
 		/// <summary>

@@ -53,6 +53,23 @@ namespace CrawlerLib.Engine.Tests
         }
 
         [Fact]
+        public void WorkAbortedBeforeItStartsDoesNotRun()
+        {
+            var ran = new ConcurrentQueue<string>();
+            using (var test = new TestEngine())
+            {
+                var results = test.Run(task =>
+                {
+                    ((IProcessableWorkflowChild)new Work(() => ran.Enqueue("action"))).Abort();
+                    ((IProcessableWorkflowChild)new Work<int>(() => { ran.Enqueue("function"); return 1; })).Abort();
+                });
+
+                Assert.Empty(ran);
+                Assert.False(results.Single().Success);
+            }
+        }
+
+        [Fact]
         public void ADelayRunsItsActionAfterItsTime()
         {
             using (var test = new TestEngine())
