@@ -15,7 +15,7 @@ namespace CrawlerLib.Engine.Tests
     public class HttpRequestTests
     {
         private static readonly string Page = "<html><head><title>Crawl me</title><style>.hidden{display:none}</style></head><body>"
-            + "<h1>Head</h1><!-- note --><p class=\"hidden\">secret</p><table><tr><td>a</td><td>b</td></tr></table>"
+            + "<h1>Head</h1><!-- note --><p class=\"hidden\">secret</p><p class=\"note hidden\">also secret</p><table><tr><td>a</td><td>b</td></tr></table>"
             + "<form action=\"/submit\" method=\"post\"><input name=\"q\" value=\"crawl engine\"><select name=\"lang\"><option value=\"de\">de</option><option value=\"en\" selected>en</option></select><input type=\"submit\" value=\"Go\"></form>"
             + "</body></html>";
 
@@ -238,6 +238,19 @@ namespace CrawlerLib.Engine.Tests
             Assert.Same(path, manager.DequeueAccessPath());
             Assert.Throws<InvalidOperationException>(() => manager.DequeueAccessPath());
             manager.EnqueueAccessPath(path, true);
+
+            // A path dropped while out of its manager is given back as failed when collected.
+            var leaking = new AccessPathManager();
+            var user = new Thread(() =>
+            {
+                leaking.EnqueueAccessPath(new HttpProxyDatacenterAccessAddress(new DatacenterAddress("127.0.0.1")).CreateAccessPath(), true);
+                leaking.DequeueAccessPath();
+            });
+            user.Start();
+            user.Join();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.Equal(1, leaking.GetOperationsInfo().UnreliableAccessPathsInQueue[22]);
         }
     }
 }

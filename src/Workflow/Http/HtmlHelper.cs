@@ -81,9 +81,9 @@ namespace CrawlerLib.Engine.Workflow.Http
                 }
             }
             var classAttribute = node.Attributes["class"];
-            // The whole class attribute is compared, so an element with several classes like "a
-            // hidden" is not excluded by a rule for "hidden".
-            if (classAttribute != null && notDisplayedClasses.Contains(classAttribute.Value)) {
+            // Each of the element's class names is compared, so "a hidden" is excluded by a rule
+            // for "hidden".
+            if (classAttribute != null && notDisplayedClasses.Overlaps(classAttribute.Value.Split((char[])null, StringSplitOptions.RemoveEmptyEntries))) {
                 doExclude = true;
             }
             string suffix = null;

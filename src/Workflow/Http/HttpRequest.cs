@@ -297,10 +297,15 @@ namespace CrawlerLib.Engine.Workflow.Http
                 Config = null;
                 Url = null;
 
-                if (Response != null)
+                // Taken under the lock, so a callback that already passed its disposed check ends
+                // first.
+                lock (disposeLock)
                 {
-                    Response.Dispose();
-                    Response = null;
+                    if (Response != null)
+                    {
+                        Response.Dispose();
+                        Response = null;
+                    }
                 }
             }
 
@@ -386,6 +391,12 @@ namespace CrawlerLib.Engine.Workflow.Http
                                 break;
                             case "connection":
                                 httpRequest.Connection = headerEntry.Value;
+                                break;
+                            case "content-type":
+                                httpRequest.ContentType = headerEntry.Value;
+                                break;
+                            case "if-modified-since":
+                                httpRequest.IfModifiedSince = DateTime.Parse(headerEntry.Value);
                                 break;
                             case "date":
                                 httpRequest.Date = DateTime.Parse(headerEntry.Value);
