@@ -68,10 +68,10 @@ namespace CrawlerLib.Engine
 			uint msElapsed = now - lastTimeSet;
 			if (msElapsed > maxValidLifetime)
 			{
-				lastTimeSet = now;
-				// The timestamp is set before the delegate runs, so if it throws, the old value is
-				// kept and counted as fresh for another lifetime.
+				// The timestamp is set after the delegate runs, so if it throws, the next Get asks
+				// again.
 				value = getCurrentValueDelegate();
+				lastTimeSet = now;
 			}
 			// Nothing is locked; concurrent callers can both refresh and see each other's writes
 			// in any order.

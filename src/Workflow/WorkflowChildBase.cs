@@ -251,8 +251,8 @@ namespace CrawlerLib.Engine.Workflow
         }
 
         /// <summary>
-        /// Returns the parent's answer for whether it is now unreferenced. If no reference was
-        /// held, it returns the parent's IsReferenced flag instead.
+        /// Returns the parent's answer for whether it is still referenced. If no reference was
+        /// held, it returns the parent's IsReferenced flag, which answers the same question.
         /// </summary>
         protected bool EndParentReference()
         {
