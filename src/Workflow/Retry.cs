@@ -160,14 +160,14 @@ namespace CrawlerLib.Engine.Workflow
             ProcessingInfo.RetryCount++;
             // Each attempt starts as successful; a failing child is expected to clear it.
             Success = true;
-            var previousParent = SetWorkflowParentForNewChildren(this);
+            SetWorkflowParentForNewChildren(this);
             try
             {
                 StartWork();
             }
             finally
             {
-                SetWorkflowParentForNewChildren(previousParent);
+                SetWorkflowParentForNewChildren(parentTemp);
             }
         }
 
