@@ -652,11 +652,12 @@ namespace CrawlerLib.Engine.OperationCost
 
         /// <summary>
         /// Callers must hold operationCostsLock. Costs with the same key in the input are added
-        /// together before they are compared against their entry.
+        /// together before they are compared against their entry; a collection holds each key
+        /// once already, so it is used as it is.
         /// </summary>
         private bool CheckIsChargeableWithInternal(IEnumerable<IOperationCost> costs, bool checkOnlyAvailable)
         {
-            costs = new OperationCostCollection(costs);
+            costs = costs as OperationCostCollection ?? new OperationCostCollection(costs);
             foreach (var costsToCheck in costs)
             {
                 IOperationCost availableCosts;
