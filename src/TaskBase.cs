@@ -163,21 +163,9 @@ namespace CrawlerLib.Engine
         /// </summary>
         public bool IsReferenced {
             get {
-                var doLock = false;
-                object @lock = null;
-                try
+                lock (referenceCountLock)
                 {
-                    // Monitor.Enter with a ref flag ensures Exit runs only if the lock was
-                    // actually taken, even if Enter is interrupted.
-                    Monitor.Enter(@lock = referenceCountLock, ref doLock);
                     return referenceCount > 0;
-                }
-                finally
-                {
-                    if (doLock)
-                    {
-                        Monitor.Exit(@lock);
-                    }
                 }
             }
         }
@@ -251,11 +239,8 @@ namespace CrawlerLib.Engine
         /// <param name="child">Child.</param>
         public void AddNewWorkflowChildToStart(IWorkflowChild child)
         {
-            var doLock = false;
-            object @lock = null;
-            try
+            lock (workflowSequenceLock)
             {
-                Monitor.Enter(@lock = workflowSequenceLock, ref doLock);
                 // The index is taken from the count before Add, so indexes run 0, 1, 2 … and match
                 // positions in both lists.
                 child.SetWorkflowIndex(workflowSequence.Count);
@@ -267,13 +252,6 @@ namespace CrawlerLib.Engine
                 // Counting the child inside the lock means CanBeCompleted turns false before the
                 // engine can see or run the child.
                 OnWorkflowChildCreated(child);
-            }
-            finally
-            {
-                if (doLock)
-                {
-                    Monitor.Exit(@lock);
-                }
             }
 
             // Handed to the engine outside the lock so engine work never runs while
@@ -287,21 +265,11 @@ namespace CrawlerLib.Engine
         /// <param name="child"></param>
         public void BeginReference(IWorkflowChild child)
         {
-            var doLock = false;
-            object @lock = null;
-            try
+            lock (referenceCountLock)
             {
-                Monitor.Enter(@lock = referenceCountLock, ref doLock);
                 // Not balanced automatically: every BeginReference must be matched by one
                 // EndReference or IsReferenced stays true.
                 referenceCount++;
-            }
-            finally
-            {
-                if (doLock)
-                {
-                    Monitor.Exit(@lock);
-                }
             }
         }
 
@@ -337,22 +305,12 @@ namespace CrawlerLib.Engine
         /// <param name="child"></param>
         public bool EndReference(IWorkflowChild child)
         {
-            var doLock = false;
-            object @lock = null;
-            try
+            lock (referenceCountLock)
             {
-                Monitor.Enter(@lock = referenceCountLock, ref doLock);
                 // Returns whether other references remain; false tells the caller this was the
                 // last one. Unmatched calls can drive the count below zero.
                 referenceCount--;
                 return referenceCount > 0;
-            }
-            finally
-            {
-                if (doLock)
-                {
-                    Monitor.Exit(@lock);
-                }
             }
         }
 
@@ -368,11 +326,8 @@ namespace CrawlerLib.Engine
             {
                 return;
             }
-            var doLock = false;
-            object @lock = null;
-            try
+            lock (workflowSequenceLock)
             {
-                Monitor.Enter(@lock = workflowSequenceLock, ref doLock);
                 if (forceTermination)
                 {
                     return;
@@ -383,13 +338,6 @@ namespace CrawlerLib.Engine
                     // TaskResult may already be null after Dispose, so the exception is then
                     // dropped.
                     TaskResult.FatalException = new ExceptionInfo(fatalException);
-                }
-            }
-            finally
-            {
-                if (doLock)
-                {
-                    Monitor.Exit(@lock);
                 }
             }
         }
@@ -471,23 +419,17 @@ namespace CrawlerLib.Engine
         [Obfuscation(Exclude = true)]
         internal void FinishTask()
         {
-            var doLock = false;
-            object @lock = null;
-            try
+            // Dispose takes the same lock, so it cannot clear TaskResult while this runs.
+            lock (completedAndDisposedLock)
             {
-                // Dispose takes the same lock, so it cannot clear TaskResult while this runs.
-                Monitor.Enter(@lock = completedAndDisposedLock, ref doLock);
                 // Finishing a disposed task is a no-op, because Dispose has cleared TaskResult and
                 // the sequence.
                 if (IsDisposed)
                 {
                     return;
                 }
-                var workflowSequenceLocked = false;
-                object lock2 = null;
-                try
+                lock (workflowSequenceLock)
                 {
-                    Monitor.Enter(lock2 = workflowSequenceLock, ref workflowSequenceLocked);
                     if (TaskResult != null)
                     {
                         // Copies the infos into an array under the sequence lock so children added
@@ -497,13 +439,6 @@ namespace CrawlerLib.Engine
                         {
                             TaskResult.ProcessingInfos[i] = workflowSequenceProcessingInfos[i];
                         }
-                    }
-                }
-                finally
-                {
-                    if (workflowSequenceLocked)
-                    {
-                        Monitor.Exit(lock2);
                     }
                 }
 
@@ -531,13 +466,6 @@ namespace CrawlerLib.Engine
                     {
                         TaskResult.Success = false;
                     }
-                }
-            }
-            finally
-            {
-                if (doLock)
-                {
-                    Monitor.Exit(@lock);
                 }
             }
         }
@@ -598,21 +526,11 @@ namespace CrawlerLib.Engine
                 child.ProcessingInfo.ParentIndex = -1;
             }
 
-            var doLock = false;
-            object @lock = null;
-            try
+            lock (workflowSequenceLock)
             {
-                Monitor.Enter(@lock = workflowSequenceLock, ref doLock);
                 // Requires the child to have been added by AddNewWorkflowChildToStart first,
                 // otherwise the index is out of range.
                 workflowSequenceProcessingInfos[child.WorkflowIndex] = child.ProcessingInfo;
-            }
-            finally
-            {
-                if (doLock)
-                {
-                    Monitor.Exit(@lock);
-                }
             }
         }
 
