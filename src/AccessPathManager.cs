@@ -158,8 +158,7 @@ namespace CrawlerLib.Engine
                 {
                     foreach (var accessPath in accessPathQueues[index])
                     {
-                        var accessPathAddress = accessPath.Address;
-                        list.Add(accessPathAddress);
+                        list.Add(accessPath.Address);
                     }
                     // New paths are listed after queue 15 (30/2), a different position than the 20
                     // used when dequeuing.
@@ -167,8 +166,7 @@ namespace CrawlerLib.Engine
                     {
                         foreach (var accessPath in newAccessPaths)
                         {
-                            var accessPathAddress = accessPath.Address;
-                            list.Add(accessPathAddress);
+                            list.Add(accessPath.Address);
                         }
                     }
                 }

@@ -89,9 +89,9 @@ namespace CrawlerLib.Engine {
 		public List<KeyValuePair<TimeSpan, ItemType>> ToList() {
 			List<KeyValuePair<TimeSpan, ItemType>> l = new List<KeyValuePair<TimeSpan, ItemType>>();
 			lock (this.itemsLock) {
-				foreach (var kvp1 in this.items.Reverse()) {
-					foreach (var item in kvp1.Value) {
-						l.Add(new KeyValuePair<TimeSpan, ItemType>(kvp1.Key, item));
+				foreach (var entry in this.items.Reverse()) {
+					foreach (var item in entry.Value) {
+						l.Add(new KeyValuePair<TimeSpan, ItemType>(entry.Key, item));
 					}
 				}
 			}

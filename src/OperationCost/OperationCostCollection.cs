@@ -226,8 +226,7 @@ namespace CrawlerLib.Engine.OperationCost
             {
                 foreach (var cost in this.operationCosts.Values)
                 {
-                    var tmp = (IOperationCost)cost.Clone();
-                    clone.Add(tmp);
+                    clone.Add((IOperationCost)cost.Clone());
                 }
             }
             finally

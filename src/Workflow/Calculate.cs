@@ -2,8 +2,6 @@ using System;
 
 namespace CrawlerLib.Engine.Workflow
 {
-    using System;
-
     /// <summary>
     /// Calculate step whose work is a single StartWork callback set in its config.
     /// </summary>

@@ -2,8 +2,6 @@ using System;
 
 namespace CrawlerLib.Engine.Workflow
 {
-    using System;
-
     /// <summary>
     /// Base for steps that produce a value of TResult and run the configured callbacks once all
     /// children are processed.

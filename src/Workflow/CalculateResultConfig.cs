@@ -2,8 +2,6 @@ using System;
 
 namespace CrawlerLib.Engine.Workflow
 {
-    using System;
-
     public class CalculateResultConfig<TResult>
     {
         /// <summary>

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 namespace CrawlerLib.Engine.Workflow
 {
-    using System;
     using CrawlerLib.Engine.OperationCost;
 
     [System.Reflection.Obfuscation(Exclude = true)]

@@ -2,7 +2,6 @@ using System;
 
 namespace CrawlerLib.Engine.Workflow
 {
-    using System;
     using CrawlerLib.Engine.OperationCost;
 
     [System.Reflection.Obfuscation(Exclude = true)]

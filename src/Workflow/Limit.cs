@@ -4,7 +4,6 @@ using System.Linq;
 
 namespace CrawlerLib.Engine.Workflow
 {
-    using System;
     using System.Runtime.Serialization;
     using CrawlerLib.Engine.Limiter;
     using CrawlerLib.Engine.OperationCost;

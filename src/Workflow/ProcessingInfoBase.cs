@@ -2,7 +2,6 @@ using System;
 
 namespace CrawlerLib.Engine.Workflow
 {
-    using System;
     using System.Runtime.Serialization;
 
     [System.Reflection.Obfuscation(Exclude = true)]

@@ -330,20 +330,20 @@ namespace CrawlerLib.Engine.OperationProcessor.Async {
 		private Queue<AsyncOperationSequenceBase> DequeueNewOperationQueue() {
 			lock (this.newOperationsQueuesLock) {
 				if (this.newOperationsQueues.Count > 0) {
-					Queue<AsyncOperationSequenceBase> aseqQueue1 = this.newOperationsQueues.Dequeue();
+					Queue<AsyncOperationSequenceBase> readyQueue = this.newOperationsQueues.Dequeue();
 					if (this.newOperationsQueues.Count == 0) {
 						this.newOperationsQueues = new Queue<Queue<AsyncOperationSequenceBase>>();
 					}
-					Interlocked.Add(ref this.newOperationsCount, -aseqQueue1.Count);
-					return aseqQueue1;
+					Interlocked.Add(ref this.newOperationsCount, -readyQueue.Count);
+					return readyQueue;
 				}
 			}
 
 			lock (this.newOperationsLock) {
-				Queue<AsyncOperationSequenceBase> aseqQueue2 = this.newOperations;
+				Queue<AsyncOperationSequenceBase> currentQueue = this.newOperations;
 				this.newOperations = new Queue<AsyncOperationSequenceBase>();
-				Interlocked.Add(ref this.newOperationsCount, -aseqQueue2.Count);
-				return aseqQueue2;
+				Interlocked.Add(ref this.newOperationsCount, -currentQueue.Count);
+				return currentQueue;
 			}
 		}
 

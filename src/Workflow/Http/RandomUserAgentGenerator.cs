@@ -314,8 +314,7 @@ namespace CrawlerLib.Engine.Workflow.Http
 
             // The suffix is appended straight to the minor number, for example major 3, minor 7,
             // roll 12 gives "3.7r2".
-            var version = String.Format("{0}.{1}{2}", major, minnor, suffix);
-            return version;
+            return String.Format("{0}.{1}{2}", major, minnor, suffix);
         }
 
         #endregion
