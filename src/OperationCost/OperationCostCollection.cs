@@ -9,7 +9,6 @@ namespace CrawlerLib.Engine.OperationCost
     using System.Linq;
     using System.Reflection;
     using System.Runtime.Serialization;
-    using System.Threading;
 
     #endregion Using Directives
 
@@ -71,18 +70,9 @@ namespace CrawlerLib.Engine.OperationCost
         {
             get
             {
-                bool lockHold = false;
-                Monitor.Enter(this.operationCostsLock, ref lockHold);
-                try
+                lock (this.operationCostsLock)
                 {
                     return this.operationCosts.Count;
-                }
-                finally
-                {
-                    if (lockHold)
-                    {
-                        Monitor.Exit(this.operationCostsLock);
-                    }
                 }
             }
         }
@@ -169,9 +159,7 @@ namespace CrawlerLib.Engine.OperationCost
         {
             if (this.IsReadOnly) { throw new InvalidOperationException("Collection is read only"); }
 
-            bool lockHold = false;
-            Monitor.Enter(this.operationCostsLock, ref lockHold);
-            try
+            lock (this.operationCostsLock)
             {
                 foreach (var cost in costs)
                 {
@@ -188,31 +176,15 @@ namespace CrawlerLib.Engine.OperationCost
                     }
                 }
             }
-            finally
-            {
-                if (lockHold)
-                {
-                    Monitor.Exit(this.operationCostsLock);
-                }
-            }
         }
 
         public void Clear()
         {
             if (this.IsReadOnly) { throw new InvalidOperationException("Collection is read only"); }
 
-            bool lockHold = false;
-            Monitor.Enter(this.operationCostsLock, ref lockHold);
-            try
+            lock (this.operationCostsLock)
             {
                 this.operationCosts.Clear();
-            }
-            finally
-            {
-                if (lockHold)
-                {
-                    Monitor.Exit(this.operationCostsLock);
-                }
             }
         }
 
@@ -220,20 +192,11 @@ namespace CrawlerLib.Engine.OperationCost
         {
             var clone = new OperationCostCollection();
 
-            bool lockHold = false;
-            Monitor.Enter(this.operationCostsLock, ref lockHold);
-            try
+            lock (this.operationCostsLock)
             {
                 foreach (var cost in this.operationCosts.Values)
                 {
                     clone.Add((IOperationCost)cost.Clone());
-                }
-            }
-            finally
-            {
-                if (lockHold)
-                {
-                    Monitor.Exit(this.operationCostsLock);
                 }
             }
 
@@ -242,18 +205,9 @@ namespace CrawlerLib.Engine.OperationCost
 
         public bool Contains(IOperationCost item)
         {
-            bool lockHold = false;
-            Monitor.Enter(this.operationCostsLock, ref lockHold);
-            try
+            lock (this.operationCostsLock)
             {
                 return this.operationCosts.ContainsKey(item.Key);
-            }
-            finally
-            {
-                if (lockHold)
-                {
-                    Monitor.Exit(this.operationCostsLock);
-                }
             }
         }
 
@@ -264,18 +218,9 @@ namespace CrawlerLib.Engine.OperationCost
 
         public bool ContainsKey(OperationCostKey key)
         {
-            bool lockHold = false;
-            Monitor.Enter(this.operationCostsLock, ref lockHold);
-            try
+            lock (this.operationCostsLock)
             {
                 return this.operationCosts.ContainsKey(key);
-            }
-            finally
-            {
-                if (lockHold)
-                {
-                    Monitor.Exit(this.operationCostsLock);
-                }
             }
         }
 
@@ -289,9 +234,7 @@ namespace CrawlerLib.Engine.OperationCost
                 throw new ArgumentException("Dimension of array must be 1, but is: " + array.Rank, "array");
             }
 
-            bool lockHold = false;
-            Monitor.Enter(this.operationCostsLock, ref lockHold);
-            try
+            lock (this.operationCostsLock)
             {
                 foreach (var cost in this.operationCosts.Values)
                 {
@@ -302,13 +245,6 @@ namespace CrawlerLib.Engine.OperationCost
 
                     array[arrayIndex] = cost;
                     ++arrayIndex;
-                }
-            }
-            finally
-            {
-                if (lockHold)
-                {
-                    Monitor.Exit(this.operationCostsLock);
                 }
             }
         }
@@ -337,27 +273,16 @@ namespace CrawlerLib.Engine.OperationCost
 
         public IOperationCost Get(OperationCostKey key)
         {
-            bool lockHold = false;
-            Monitor.Enter(this.operationCostsLock, ref lockHold);
-            try
+            lock (this.operationCostsLock)
             {
                 // Throws KeyNotFoundException when the key is absent.
                 return this.operationCosts[key];
-            }
-            finally
-            {
-                if (lockHold)
-                {
-                    Monitor.Exit(this.operationCostsLock);
-                }
             }
         }
 
         public IList<IOperationCost> Get(IEnumerable<OperationCostKey> keys)
         {
-            bool lockHold = false;
-            Monitor.Enter(this.operationCostsLock, ref lockHold);
-            try
+            lock (this.operationCostsLock)
             {
                 var costs = new List<IOperationCost>();
 
@@ -368,31 +293,15 @@ namespace CrawlerLib.Engine.OperationCost
 
                 return costs;
             }
-            finally
-            {
-                if (lockHold)
-                {
-                    Monitor.Exit(this.operationCostsLock);
-                }
-            }
         }
 
         public IEnumerator<IOperationCost> GetEnumerator()
         {
-            bool lockHold = false;
-            Monitor.Enter(this.operationCostsLock, ref lockHold);
-            try
+            lock (this.operationCostsLock)
             {
                 // Enumerates a list copy, so the lock is not held while the caller iterates, and
                 // adding or removing meanwhile does not break the loop.
                 return this.Values.GetEnumerator();
-            }
-            finally
-            {
-                if (lockHold)
-                {
-                    Monitor.Exit(this.operationCostsLock);
-                }
             }
         }
 
@@ -402,18 +311,9 @@ namespace CrawlerLib.Engine.OperationCost
         /// </summary>
         public bool IsChargeableWith(IEnumerable<IOperationCost> costs, bool checkOnlyAvailable = false)
         {
-            bool lockHold = false;
-            Monitor.Enter(this.operationCostsLock, ref lockHold);
-            try
+            lock (this.operationCostsLock)
             {
                 return this.CheckIsChargeableWithInternal(costs, checkOnlyAvailable);
-            }
-            finally
-            {
-                if (lockHold)
-                {
-                    Monitor.Exit(this.operationCostsLock);
-                }
             }
         }
 
@@ -425,9 +325,7 @@ namespace CrawlerLib.Engine.OperationCost
         {
             if (this.IsReadOnly) { throw new InvalidOperationException("Collection is read only"); }
 
-            bool lockHold = false;
-            Monitor.Enter(this.operationCostsLock, ref lockHold);
-            try
+            lock (this.operationCostsLock)
             {
                 foreach (var otherCost in other)
                 {
@@ -441,13 +339,6 @@ namespace CrawlerLib.Engine.OperationCost
                     }
                 }
             }
-            finally
-            {
-                if (lockHold)
-                {
-                    Monitor.Exit(this.operationCostsLock);
-                }
-            }
         }
 
         /// <summary>
@@ -458,9 +349,7 @@ namespace CrawlerLib.Engine.OperationCost
         {
             if (this.IsReadOnly) { throw new InvalidOperationException("Collection is read only"); }
 
-            bool lockHold = false;
-            Monitor.Enter(this.operationCostsLock, ref lockHold);
-            try
+            lock (this.operationCostsLock)
             {
                 foreach (var otherCost in other)
                 {
@@ -470,13 +359,6 @@ namespace CrawlerLib.Engine.OperationCost
                     {
                         this.Set(otherCost);
                     }
-                }
-            }
-            finally
-            {
-                if (lockHold)
-                {
-                    Monitor.Exit(this.operationCostsLock);
                 }
             }
         }
@@ -514,9 +396,7 @@ namespace CrawlerLib.Engine.OperationCost
         {
             if (this.IsReadOnly) { throw new InvalidOperationException("Collection is read only"); }
 
-            bool lockHold = false;
-            Monitor.Enter(this.operationCostsLock, ref lockHold);
-            try
+            lock (this.operationCostsLock)
             {
                 List<IOperationCost> removedCosts = new List<IOperationCost>();
 
@@ -549,31 +429,15 @@ namespace CrawlerLib.Engine.OperationCost
                     throw;
                 }
             }
-            finally
-            {
-                if (lockHold)
-                {
-                    Monitor.Exit(this.operationCostsLock);
-                }
-            }
         }
 
         public void Set(IOperationCost cost)
         {
             if (this.IsReadOnly) { throw new InvalidOperationException("Collection is read only"); }
 
-            bool lockHold = false;
-            Monitor.Enter(this.operationCostsLock, ref lockHold);
-            try
+            lock (this.operationCostsLock)
             {
                 this.operationCosts[cost.Key] = cost;
-            }
-            finally
-            {
-                if (lockHold)
-                {
-                    Monitor.Exit(this.operationCostsLock);
-                }
             }
         }
 
@@ -585,9 +449,7 @@ namespace CrawlerLib.Engine.OperationCost
         {
             var costs = costsEnum.ToList();
 
-            bool lockHold = false;
-            Monitor.Enter(this.operationCostsLock, ref lockHold);
-            try
+            lock (this.operationCostsLock)
             {
                 if (!this.CheckIsChargeableWithInternal(costs, chargeOnlyAvailable))
                 {
@@ -598,31 +460,15 @@ namespace CrawlerLib.Engine.OperationCost
 
                 return true;
             }
-            finally
-            {
-                if (lockHold)
-                {
-                    Monitor.Exit(this.operationCostsLock);
-                }
-            }
         }
 
         public IList<IOperationCost> Values
         {
             get
             {
-                bool lockHold = false;
-                Monitor.Enter(this.operationCostsLock, ref lockHold);
-                try
+                lock (this.operationCostsLock)
                 {
                     return new List<IOperationCost>(this.operationCosts.Values);
-                }
-                finally
-                {
-                    if (lockHold)
-                    {
-                        Monitor.Exit(this.operationCostsLock);
-                    }
                 }
             }
         }
